@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using MovieMaker.Config.ITF;
+using MovieMaker.Config.Model;
+using MovieMaker.LogFactory.ITF;
+using MovieMaker.LogFactory.Impl.Log4Net;
+using Xunit;
+
+namespace MovieMaker.LogFactory.Tests
+{
+    /// <summary>
+    /// log4net's repositories are per process, so the whole run shares one Log4NetImpl in one
+    /// temporary folder. Its config hands out one AppConfig, whose switch a test may change.
+    /// </summary>
+    public class LoggerFixture : IReadonlyConfig, IDisposable
+    {
+        public readonly AppConfig AppConfig = new AppConfig();
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "logfactory-" + Guid.NewGuid().ToString("N"));
+        public readonly ILog Logger;
+
+        public LoggerFixture()
+        {
+            Logger = new Log4NetImpl(Folder, this);
+        }
+
+        public T Get<T>()
+        {
+            return (T)(object)AppConfig;
+        }
+
+        /// <summary>
+        /// The file of one severity for today, e.g. "InfoLog".
+        /// </summary>
+        public string FileOf(string severity)
+        {
+            return Path.Combine(Folder, severity, $"{severity}_{DateTime.Now:yyyy-MM-dd}.log");
+        }
+
+        /// <summary>
+        /// The file's text once it holds the given text, waiting at most 10 seconds.
+        /// </summary>
+        public string WaitFor(string severity, string text)
+        {
+            string content = "";
+            for (int i = 0; i < 200 && !content.Contains(text); i++)
+            {
+                Thread.Sleep(50);
+                content = Read(severity);
+            }
+            return content;
+        }
+
+        public string Read(string severity)
+        {
+            string path = FileOf(severity);
+            if (!File.Exists(path))
+            {
+                return "";
+            }
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        public void Dispose()
+        {
+            ((IDisposable)Logger).Dispose();
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    [CollectionDefinition("logger")]
+    public class LoggerCollection : ICollectionFixture<LoggerFixture> { }
+
+    [Collection("logger")]
+    public class Log4NetImplTests
+    {
+        private static readonly string[] Severities = { "InfoLog", "DebugLog", "ErrorLog", "WarnLog" };
+        private readonly LoggerFixture _fixture;
+
+        public Log4NetImplTests(LoggerFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void EachTypeLandsFormattedInTheFileOfItsSeverityOnly()
+        {
+            string id = Guid.NewGuid().ToString("N");
+            var expected = new[]
+            {
+                (LogType.UserOperation, "InfoLog"), (LogType.System, "DebugLog"), (LogType.DEBUG, "DebugLog"),
+                (LogType.Error, "ErrorLog"), (LogType.Exception, "ErrorLog"), (LogType.Fatal, "ErrorLog"),
+            };
+            foreach (var (type, _) in expected)
+            {
+                bool hasException = type == LogType.Error || type == LogType.Exception || type == LogType.Fatal;
+                _fixture.Logger.Log(type, $"{type} {id}", hasException ? new InvalidOperationException($"ex {type} {id}") : null);
+            }
+            _fixture.WaitFor("ErrorLog", $"ex {LogType.Fatal} {id}");
+
+            string thread = Environment.CurrentManagedThreadId.ToString();
+            foreach (var (type, severity) in expected)
+            {
+                string exception = severity == "ErrorLog" ? $@"\r?\nSystem\.InvalidOperationException: ex {type} {id}" : "";
+                Assert.Matches(new Regex($@"(?m)^\[{type}\]\[\d{{4}}-\d\d-\d\d \d\d:\d\d:\d\d \d{{3}}\]\[{thread}\] {type} {id}{exception}"), _fixture.Read(severity));
+                foreach (string other in Severities.Where(s => s != severity))
+                {
+                    Assert.DoesNotContain($"{type} {id}", _fixture.Read(other));
+                }
+            }
+        }
+
+        [Fact]
+        public void DevelopDebugIsWrittenOnlyWhileTheSwitchIsExactlyOn()
+        {
+            string id = Guid.NewGuid().ToString("N");
+            foreach (string value in new[] { "on", "", "ON" })
+            {
+                _fixture.AppConfig.DevelopDebug = value;
+                _fixture.Logger.Log(LogType.DevelopDebug, $"dev [{value}] {id}");
+                // The switch is read when the entry is written, so wait for a marker behind it.
+                _fixture.Logger.Log(LogType.DEBUG, $"marker [{value}] {id}");
+                _fixture.WaitFor("DebugLog", $"marker [{value}] {id}");
+            }
+
+            string warn = _fixture.Read("WarnLog");
+            Assert.Contains($"dev [ON] {id}", warn);
+            Assert.DoesNotContain($"dev [on] {id}", warn);
+            Assert.DoesNotContain($"dev [] {id}", warn);
+        }
+    }
+
+    public class NewestQueueTests
+    {
+        [Fact]
+        public void StopDrainsTheQueueBeforeTheWorkerEnds()
+        {
+            var written = new ConcurrentQueue<int>();
+            var queue = new NewestQueue<object>();
+            queue.AddWorkEvent(item => { Thread.Sleep(2); written.Enqueue((int)item); });
+            queue.Start();
+            for (int i = 0; i < 200; i++)
+            {
+                queue.Push(i);
+            }
+            queue.Stop();
+
+            // The last item may still be in the work action when Stop returns.
+            SpinWait.SpinUntil(() => written.Count == 200, 5000);
+            Assert.Equal(Enumerable.Range(0, 200), written);
+        }
+    }
+}
