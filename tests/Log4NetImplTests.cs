@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using MovieMaker.Config.ITF;
 using MovieMaker.Config.Model;
-using MovieMaker.LogFactory.ITF;
 using MovieMaker.LogFactory.Impl.Log4Net;
 using Xunit;
 
@@ -20,7 +19,7 @@ namespace MovieMaker.LogFactory.Tests
     {
         public readonly AppConfig AppConfig = new AppConfig();
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "logfactory-" + Guid.NewGuid().ToString("N"));
-        public readonly ILog Logger;
+        public readonly Log4NetImpl Logger;
 
         public LoggerFixture()
         {
@@ -69,7 +68,7 @@ namespace MovieMaker.LogFactory.Tests
 
         public void Dispose()
         {
-            ((IDisposable)Logger).Dispose();
+            Logger.Dispose();
             Directory.Delete(Folder, true);
         }
     }
@@ -97,10 +96,9 @@ namespace MovieMaker.LogFactory.Tests
                 (LogType.UserOperation, "InfoLog"), (LogType.System, "DebugLog"), (LogType.DEBUG, "DebugLog"),
                 (LogType.Error, "ErrorLog"), (LogType.Exception, "ErrorLog"), (LogType.Fatal, "ErrorLog"),
             };
-            foreach (var (type, _) in expected)
+            foreach (var (type, severity) in expected)
             {
-                bool hasException = type == LogType.Error || type == LogType.Exception || type == LogType.Fatal;
-                _fixture.Logger.Log(type, $"{type} {id}", hasException ? new InvalidOperationException($"ex {type} {id}") : null);
+                _fixture.Logger.Log(type, $"{type} {id}", severity == "ErrorLog" ? new InvalidOperationException($"ex {type} {id}") : null);
             }
             _fixture.WaitFor("ErrorLog", $"ex {LogType.Fatal} {id}");
 
