@@ -32,30 +32,22 @@ namespace MovieMaker.LogFactory.Tests
         }
 
         /// <summary>
-        /// The file of one severity for today, e.g. "InfoLog".
+        /// Waits, at most 10 seconds, for the file of a severity to hold the given text.
         /// </summary>
-        public string FileOf(string severity)
+        public void WaitFor(string severity, string text)
         {
-            return Path.Combine(Folder, severity, $"{severity}_{DateTime.Now:yyyy-MM-dd}.log");
+            for (int i = 0; i < 200 && !Read(severity).Contains(text); i++)
+            {
+                Thread.Sleep(50);
+            }
         }
 
         /// <summary>
-        /// The file's text once it holds the given text, waiting at most 10 seconds.
+        /// Today's file of one severity, e.g. "InfoLog", or "" while it does not exist.
         /// </summary>
-        public string WaitFor(string severity, string text)
-        {
-            string content = "";
-            for (int i = 0; i < 200 && !content.Contains(text); i++)
-            {
-                Thread.Sleep(50);
-                content = Read(severity);
-            }
-            return content;
-        }
-
         public string Read(string severity)
         {
-            string path = FileOf(severity);
+            string path = Path.Combine(Folder, severity, $"{severity}_{DateTime.Now:yyyy-MM-dd}.log");
             if (!File.Exists(path))
             {
                 return "";
