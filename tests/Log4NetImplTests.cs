@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using MovieMaker.Config.ITF;
 using MovieMaker.Config.Model;
 using MovieMaker.LogFactory.Impl.Log4Net;
@@ -17,12 +19,17 @@ namespace MovieMaker.LogFactory.Tests
     /// </summary>
     public class LoggerFixture : IReadonlyConfig, IDisposable
     {
-        public readonly AppConfig AppConfig = new AppConfig();
+        public readonly AppConfig AppConfig;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "logfactory-" + Guid.NewGuid().ToString("N"));
         public readonly Log4NetImpl Logger;
 
-        public LoggerFixture()
+        public LoggerFixture() : this(new AppConfig())
         {
+        }
+
+        internal LoggerFixture(AppConfig appConfig)
+        {
+            AppConfig = appConfig;
             Logger = new Log4NetImpl(Folder, this);
         }
 
@@ -124,6 +131,35 @@ namespace MovieMaker.LogFactory.Tests
             Assert.DoesNotContain($"dev [on] {id}", warn);
             Assert.DoesNotContain($"dev [] {id}", warn);
         }
+
+        [Fact]
+        public void ASecondLoggerInOneProcessFailsToBeMade()
+        {
+            Assert.Throws<LogException>(() => new Log4NetImpl(_fixture.Folder, _fixture));
+        }
+
+        [Fact]
+        public void WithoutAnAppConfigDevelopDebugIsDroppedAndLaterEntriesAreStillWritten()
+        {
+            // Fresh repositories stand for a new process, so that one more logger can be made.
+            IRepositorySelector shared = LoggerManager.RepositorySelector;
+            LoggerManager.RepositorySelector = new DefaultRepositorySelector(typeof(Hierarchy));
+            try
+            {
+                using (var fresh = new LoggerFixture(null))
+                {
+                    fresh.Logger.Log(LogType.DevelopDebug, "dev");
+                    fresh.Logger.Log(LogType.DEBUG, "marker");
+                    fresh.WaitFor("DebugLog", "marker");
+                    Assert.Contains("marker", fresh.Read("DebugLog"));
+                    Assert.DoesNotContain("dev", fresh.Read("WarnLog"));
+                }
+            }
+            finally
+            {
+                LoggerManager.RepositorySelector = shared;
+            }
+        }
     }
 
     public class NewestQueueTests
@@ -139,6 +175,8 @@ namespace MovieMaker.LogFactory.Tests
             {
                 queue.Push(i);
             }
+            // The worker is a thread-pool task, which may start late while the pool is busy.
+            SpinWait.SpinUntil(() => !written.IsEmpty, 10000);
             queue.Stop();
 
             // The last item may still be in the work action when Stop returns.

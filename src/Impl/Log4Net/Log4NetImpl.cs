@@ -51,8 +51,7 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
         /// </summary>
         private void InitialLoger()
         {
-            // Any setup exception is swallowed, and the constructor still goes on to start the
-            // queue.
+            // Any setup exception is passed on, so the constructor fails before the queue starts.
             try
             {
                 //设置布局
@@ -208,7 +207,7 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
             }
             catch (Exception)
             {
-                return;
+                throw;
             }
         }
 
@@ -265,9 +264,9 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
                     break;
                 // 开发人员调试 信息，添加后的内容会输出到 日志文件
                 case LogType.DevelopDebug:
-                    // The switch must be exactly "ON", with case included. Any other value drops
-                    // the entry silently.
-                    if (!string.IsNullOrEmpty(_appConfig.DevelopDebug) && _appConfig.DevelopDebug == "ON")
+                    // The switch must be exactly "ON", with case included. Any other value, or no
+                    // AppConfig, drops the entry silently.
+                    if (!string.IsNullOrEmpty(_appConfig?.DevelopDebug) && _appConfig.DevelopDebug == "ON")
                     {
                         log.Warn(reallogContext.LogContent, reallogContext.Exception);
                     }
@@ -377,9 +376,11 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
 
         private void DoWork()
         {
-            while (_cancellationToken != null && !_cancellationToken.IsCancellationRequested)
+            CancellationTokenSource tokenSource;
+            // The field is read once per pass, as Stop may clear it at any time.
+            while ((tokenSource = _cancellationToken) != null && !tokenSource.IsCancellationRequested)
             {
-                CancellationToken cToken = _cancellationToken.Token;
+                CancellationToken cToken = tokenSource.Token;
                 // Null items are dequeued and discarded without calling the work action.
                 if (_stack.TryDequeue(out T result) && result != null)
                 {
