@@ -311,10 +311,10 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
     /// </summary>
     class NewestQueue<T>
     {
-        private readonly ConcurrentQueue<T> _stack;
+        private readonly ConcurrentQueue<T> _queue;
         private Task _workTask;
         // 任务终止标记
-        CancellationTokenSource _cancellationToken = null;
+        CancellationTokenSource _cancellationTokenSource = null;
         private readonly int _sleepTime = 10;
         /// <param name="sleepTime">防止 work 过度占用 cpu 程序让出cpu时长，如果该值为 0，则找力度比较大</param>
         public NewestQueue(int sleepTime = 10)
@@ -322,7 +322,7 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
             // This is the idle wait in milliseconds. At 0 the worker spins while the queue is
             // empty.
             _sleepTime = sleepTime;
-            _stack = new ConcurrentQueue<T>();
+            _queue = new ConcurrentQueue<T>();
         }
 
         private Action<T> _workAction = null;
@@ -342,11 +342,11 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
         {
             // Starting again while a worker is running first stops that worker, so only one loop
             // consumes the queue.
-            if (_cancellationToken != null && !_cancellationToken.IsCancellationRequested && _workTask != null && !_workTask.IsCompleted)
+            if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested && _workTask != null && !_workTask.IsCompleted)
             {
                 Stop();
             }
-            _cancellationToken = new CancellationTokenSource();
+            _cancellationTokenSource = new CancellationTokenSource();
             // The worker loop runs until the current token source is cancelled or cleared.
             _workTask = Task.Factory.StartNew(DoWork);
         }
@@ -356,21 +356,21 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
             int count = 0;
             // Waits in 50 ms steps for the queue to empty. count++ <= 40 allows up to 41 waits,
             // about 2.05 s, before cancelling regardless.
-            while (_stack.Count > 0 && count++ <= 40)
+            while (_queue.Count > 0 && count++ <= 40)
             {
                 System.Threading.Thread.Sleep(50);
             }
             // Clearing the fields ends the worker loop at its next check, even if the cancel
             // itself has not been observed.
-            _cancellationToken?.Cancel();
-            _cancellationToken = null;
+            _cancellationTokenSource?.Cancel();
+            _cancellationTokenSource = null;
             _workTask = null;
         }
 
 
         public void Push(T item)
         {
-            _stack.Enqueue(item);
+            _queue.Enqueue(item);
         }
 
 
@@ -378,18 +378,17 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
         {
             CancellationTokenSource tokenSource;
             // The field is read once per pass, as Stop may clear it at any time.
-            while ((tokenSource = _cancellationToken) != null && !tokenSource.IsCancellationRequested)
+            while ((tokenSource = _cancellationTokenSource) != null && !tokenSource.IsCancellationRequested)
             {
-                CancellationToken cToken = tokenSource.Token;
                 // Null items are dequeued and discarded without calling the work action.
-                if (_stack.TryDequeue(out T result) && result != null)
+                if (_queue.TryDequeue(out T result) && result != null)
                 {
                     // An exception thrown by the work action is not caught here and ends the
                     // worker loop.
                     _workAction?.Invoke(result);
                 }
                 // Sleeping only when the queue is empty lets a backlog drain at full speed.
-                if (_stack.Count <= 0)
+                if (_queue.Count <= 0)
                 {
                     System.Threading.Thread.Sleep(_sleepTime);
                 }
