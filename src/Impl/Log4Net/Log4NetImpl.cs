@@ -33,7 +33,7 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
             _readonlyConfig = readonlyConfig;
             // Appenders and configuration are set up before the worker starts, so the first queued
             // entry already has somewhere to go.
-            InitialLoger();
+            InitialLogger();
             InitLogQueue();
         }
 
@@ -49,7 +49,7 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
         /// <summary>
         /// 初始化Log
         /// </summary>
-        private void InitialLoger()
+        private void InitialLogger()
         {
             // Any setup exception is passed on, so the constructor fails before the queue starts.
             try
@@ -100,7 +100,7 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
                 #endregion
 
                 //Error
-                #region Eorroe
+                #region Error
                 log4net.Repository.ILoggerRepository repository_error = log4net.LogManager.CreateRepository("error");
                 RollingFileAppender appender_error = new RollingFileAppender();
                 appender_error.Name = "ErrorAppender";
@@ -117,7 +117,7 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
                 appender_error.LockingModel = new FileAppender.MinimalLock();
                 //设置过滤器
                 LevelRangeFilter levelFilter_error = new LevelRangeFilter();
-                //过滤范围 Error,....到Fatil
+                //过滤范围 Error,....到Fatal
                 levelFilter_error.LevelMin = log4net.Core.Level.Error;
                 // The range Error to Fatal covers LogType Error, Exception and Fatal together.
                 levelFilter_error.LevelMax = log4net.Core.Level.Fatal;
@@ -239,28 +239,28 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
         /// <summary>
         /// 将日志节点写入日志
         /// </summary>
-        /// <param name="reallogContext"></param>
-        private void WriteLog(LogContext reallogContext)
+        /// <param name="logContext"></param>
+        private void WriteLog(LogContext logContext)
         {
             // Every entry goes through the same logger. Its destination is chosen only by the
             // level method called below.
             log4net.ILog log = log4net.LogManager.GetLogger("Logging");//日志级别
 
-            switch (reallogContext.LogType)
+            switch (logContext.LogType)
             {
                 case LogType.UserOperation:
-                    log.Info(reallogContext.LogContent);
+                    log.Info(logContext.LogContent);
                     break;
                 case LogType.System:
                 case LogType.DEBUG:
-                    log.Debug(reallogContext.LogContent);
+                    log.Debug(logContext.LogContent);
                     break;
                 case LogType.Error:
-                    log.Error(reallogContext.LogContent, reallogContext.Exception);
+                    log.Error(logContext.LogContent, logContext.Exception);
                     break;
                 case LogType.Exception:
                 case LogType.Fatal:
-                    log.Fatal(reallogContext.LogContent, reallogContext.Exception);
+                    log.Fatal(logContext.LogContent, logContext.Exception);
                     break;
                 // 开发人员调试 信息，添加后的内容会输出到 日志文件
                 case LogType.DevelopDebug:
@@ -268,7 +268,7 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
                     // AppConfig, drops the entry silently.
                     if (!string.IsNullOrEmpty(_appConfig?.DevelopDebug) && _appConfig.DevelopDebug == "ON")
                     {
-                        log.Warn(reallogContext.LogContent, reallogContext.Exception);
+                        log.Warn(logContext.LogContent, logContext.Exception);
                     }
                     break;
             }
