@@ -52,163 +52,156 @@ namespace MovieMaker.LogFactory.Impl.Log4Net
         private void InitialLogger()
         {
             // Any setup exception is passed on, so the constructor fails before the queue starts.
-            try
-            {
-                //设置布局
-                PatternLayout patternLayout = new PatternLayout("%message%newline");
-                //Debug
-                #region Debug
-                log4net.Repository.ILoggerRepository repository_debug = log4net.LogManager.CreateRepository("debug");
-                // Each severity gets its own folder and file set. The level filter on each
-                // appender decides which entries it accepts.
-                RollingFileAppender appender_debug = new RollingFileAppender();
-                //设置名称
-                appender_debug.Name = "DebugAppender";
-                //设置布局
-                appender_debug.Layout = patternLayout;
-                //按照大小，日期... 重命名文件
-                appender_debug.File = System.IO.Path.Combine(m_strLogPath, "DebugLog", "DebugLog_");//文件生成路径
-                //设置编码格式
-                appender_debug.Encoding = Encoding.UTF8;
-                //按照大小添加文件名后缀
-                appender_debug.MaximumFileSize = "5MB";//详细日志文件大小      
-                // With Composite rolling, a file rolls at the size limit and again each day. Up to
-                // 5 numbered backups are kept per day, so Debug keeps at most 6 × 5MB = 30MB a
-                // day.
-                appender_debug.MaxSizeRollBackups = 5;
+            //设置布局
+            PatternLayout patternLayout = new PatternLayout("%message%newline");
+            //Debug
+            #region Debug
+            log4net.Repository.ILoggerRepository repository_debug = log4net.LogManager.CreateRepository("debug");
+            // Each severity gets its own folder and file set. The level filter on each
+            // appender decides which entries it accepts.
+            RollingFileAppender appender_debug = new RollingFileAppender();
+            //设置名称
+            appender_debug.Name = "DebugAppender";
+            //设置布局
+            appender_debug.Layout = patternLayout;
+            //按照大小，日期... 重命名文件
+            appender_debug.File = System.IO.Path.Combine(m_strLogPath, "DebugLog", "DebugLog_");//文件生成路径
+            //设置编码格式
+            appender_debug.Encoding = Encoding.UTF8;
+            //按照大小添加文件名后缀
+            appender_debug.MaximumFileSize = "5MB";//详细日志文件大小      
+            // With Composite rolling, a file rolls at the size limit and again each day. Up to
+            // 5 numbered backups are kept per day, so Debug keeps at most 6 × 5MB = 30MB a
+            // day.
+            appender_debug.MaxSizeRollBackups = 5;
 
-                appender_debug.AppendToFile = true;
-                // Because StaticLogFileName is false, the date pattern is added to File. The name
-                // becomes "DebugLog_" followed by yyyy-MM-dd and ".log".
-                appender_debug.StaticLogFileName = false;
-                //文件名字="static+现做日期+.log"
-                appender_debug.DatePattern = "yyyy-MM-dd'.log'";
-                appender_debug.RollingStyle = RollingFileAppender.RollingMode.Composite;
-                // MinimalLock opens and closes the file on each write, so other processes can read
-                // the log while the app runs.
-                appender_debug.LockingModel = new FileAppender.MinimalLock();
+            appender_debug.AppendToFile = true;
+            // Because StaticLogFileName is false, the date pattern is added to File. The name
+            // becomes "DebugLog_" followed by yyyy-MM-dd and ".log".
+            appender_debug.StaticLogFileName = false;
+            //文件名字="static+现做日期+.log"
+            appender_debug.DatePattern = "yyyy-MM-dd'.log'";
+            appender_debug.RollingStyle = RollingFileAppender.RollingMode.Composite;
+            // MinimalLock opens and closes the file on each write, so other processes can read
+            // the log while the app runs.
+            appender_debug.LockingModel = new FileAppender.MinimalLock();
 
-                //设置过滤器
-                LevelRangeFilter levelFilter_debug = new LevelRangeFilter();
-                //过滤范围 现在Debug这个等级
-                levelFilter_debug.LevelMin = log4net.Core.Level.Debug;
-                // Min and max are both Debug, so only Debug entries land here. LogType System and
-                // DEBUG both map to this level.
-                levelFilter_debug.LevelMax = log4net.Core.Level.Debug;
-                appender_debug.AddFilter(levelFilter_debug);
-                appender_debug.ActivateOptions();
-                #endregion
+            //设置过滤器
+            LevelRangeFilter levelFilter_debug = new LevelRangeFilter();
+            //过滤范围 现在Debug这个等级
+            levelFilter_debug.LevelMin = log4net.Core.Level.Debug;
+            // Min and max are both Debug, so only Debug entries land here. LogType System and
+            // DEBUG both map to this level.
+            levelFilter_debug.LevelMax = log4net.Core.Level.Debug;
+            appender_debug.AddFilter(levelFilter_debug);
+            appender_debug.ActivateOptions();
+            #endregion
 
-                //Error
-                #region Error
-                log4net.Repository.ILoggerRepository repository_error = log4net.LogManager.CreateRepository("error");
-                RollingFileAppender appender_error = new RollingFileAppender();
-                appender_error.Name = "ErrorAppender";
-                appender_error.Layout = patternLayout;
-                appender_error.File = System.IO.Path.Combine(m_strLogPath, "ErrorLog", "ErrorLog_");
-                appender_error.Encoding = Encoding.UTF8;
-                appender_error.MaximumFileSize = "1MB";
-                appender_error.MaxSizeRollBackups = 5;
-                appender_error.AppendToFile = true;
-                appender_error.StaticLogFileName = false;
-                //文件名字="static+现做日期+.log"
-                appender_error.DatePattern = "yyyy-MM-dd'.log'";
-                appender_error.RollingStyle = RollingFileAppender.RollingMode.Composite;
-                appender_error.LockingModel = new FileAppender.MinimalLock();
-                //设置过滤器
-                LevelRangeFilter levelFilter_error = new LevelRangeFilter();
-                //过滤范围 Error,....到Fatal
-                levelFilter_error.LevelMin = log4net.Core.Level.Error;
-                // The range Error to Fatal covers LogType Error, Exception and Fatal together.
-                levelFilter_error.LevelMax = log4net.Core.Level.Fatal;
-                appender_error.AddFilter(levelFilter_error);
-                appender_error.ActivateOptions();
-                #endregion
+            //Error
+            #region Error
+            log4net.Repository.ILoggerRepository repository_error = log4net.LogManager.CreateRepository("error");
+            RollingFileAppender appender_error = new RollingFileAppender();
+            appender_error.Name = "ErrorAppender";
+            appender_error.Layout = patternLayout;
+            appender_error.File = System.IO.Path.Combine(m_strLogPath, "ErrorLog", "ErrorLog_");
+            appender_error.Encoding = Encoding.UTF8;
+            appender_error.MaximumFileSize = "1MB";
+            appender_error.MaxSizeRollBackups = 5;
+            appender_error.AppendToFile = true;
+            appender_error.StaticLogFileName = false;
+            //文件名字="static+现做日期+.log"
+            appender_error.DatePattern = "yyyy-MM-dd'.log'";
+            appender_error.RollingStyle = RollingFileAppender.RollingMode.Composite;
+            appender_error.LockingModel = new FileAppender.MinimalLock();
+            //设置过滤器
+            LevelRangeFilter levelFilter_error = new LevelRangeFilter();
+            //过滤范围 Error,....到Fatal
+            levelFilter_error.LevelMin = log4net.Core.Level.Error;
+            // The range Error to Fatal covers LogType Error, Exception and Fatal together.
+            levelFilter_error.LevelMax = log4net.Core.Level.Fatal;
+            appender_error.AddFilter(levelFilter_error);
+            appender_error.ActivateOptions();
+            #endregion
 
-                //输出到文件
-                #region info
-                log4net.Repository.ILoggerRepository repository_info = log4net.LogManager.CreateRepository("info");
-                RollingFileAppender appender_info = new RollingFileAppender();
-                //设置名称
-                appender_info.Name = "InfoAppender";
-                //设置布局
-                appender_info.Layout = patternLayout;
-                //按照大小，日期... 重命名文件
-                appender_info.File = System.IO.Path.Combine(m_strLogPath, "InfoLog", "InfoLog_");//文件生成路径
-                //设置编码格式
-                appender_info.Encoding = Encoding.UTF8;
-                //按照大小添加文件名后缀
-                appender_info.MaximumFileSize = "1MB";//详细日志文件大小      
-                appender_info.MaxSizeRollBackups = 5;
+            //输出到文件
+            #region info
+            log4net.Repository.ILoggerRepository repository_info = log4net.LogManager.CreateRepository("info");
+            RollingFileAppender appender_info = new RollingFileAppender();
+            //设置名称
+            appender_info.Name = "InfoAppender";
+            //设置布局
+            appender_info.Layout = patternLayout;
+            //按照大小，日期... 重命名文件
+            appender_info.File = System.IO.Path.Combine(m_strLogPath, "InfoLog", "InfoLog_");//文件生成路径
+            //设置编码格式
+            appender_info.Encoding = Encoding.UTF8;
+            //按照大小添加文件名后缀
+            appender_info.MaximumFileSize = "1MB";//详细日志文件大小      
+            appender_info.MaxSizeRollBackups = 5;
 
-                appender_info.AppendToFile = true;
-                appender_info.StaticLogFileName = false;
-                //文件名字="static+现做日期+.log"
-                appender_info.DatePattern = "yyyy-MM-dd'.log'";
-                appender_info.RollingStyle = RollingFileAppender.RollingMode.Composite;
-                appender_info.LockingModel = new FileAppender.MinimalLock();
+            appender_info.AppendToFile = true;
+            appender_info.StaticLogFileName = false;
+            //文件名字="static+现做日期+.log"
+            appender_info.DatePattern = "yyyy-MM-dd'.log'";
+            appender_info.RollingStyle = RollingFileAppender.RollingMode.Composite;
+            appender_info.LockingModel = new FileAppender.MinimalLock();
 
-                //设置过滤器
-                LevelRangeFilter levelFilter_info = new LevelRangeFilter();
-                //过滤范围 现在info这个等级
-                levelFilter_info.LevelMin = log4net.Core.Level.Info;
-                // Only Info is accepted here, which is what UserOperation entries are written as.
-                levelFilter_info.LevelMax = log4net.Core.Level.Info;
-                appender_info.AddFilter(levelFilter_info);
-                appender_info.ActivateOptions();
-                #endregion
+            //设置过滤器
+            LevelRangeFilter levelFilter_info = new LevelRangeFilter();
+            //过滤范围 现在info这个等级
+            levelFilter_info.LevelMin = log4net.Core.Level.Info;
+            // Only Info is accepted here, which is what UserOperation entries are written as.
+            levelFilter_info.LevelMax = log4net.Core.Level.Info;
+            appender_info.AddFilter(levelFilter_info);
+            appender_info.ActivateOptions();
+            #endregion
 
-                //输出到文件
-                #region warn
-                log4net.Repository.ILoggerRepository repository_warn = log4net.LogManager.CreateRepository("Warn");
-                RollingFileAppender appender_warn = new RollingFileAppender();
-                //设置名称
-                appender_warn.Name = "warnAppender";
-                //设置布局
-                appender_warn.Layout = patternLayout;
-                //按照大小，日期... 重命名文件
-                appender_warn.File = System.IO.Path.Combine(m_strLogPath, "WarnLog", "WarnLog_");//文件生成路径
-                //设置编码格式
-                appender_warn.Encoding = Encoding.UTF8;
-                //按照大小添加文件名后缀
-                appender_warn.MaximumFileSize = "1MB";//详细日志文件大小      
-                appender_warn.MaxSizeRollBackups = 5;
+            //输出到文件
+            #region warn
+            log4net.Repository.ILoggerRepository repository_warn = log4net.LogManager.CreateRepository("Warn");
+            RollingFileAppender appender_warn = new RollingFileAppender();
+            //设置名称
+            appender_warn.Name = "warnAppender";
+            //设置布局
+            appender_warn.Layout = patternLayout;
+            //按照大小，日期... 重命名文件
+            appender_warn.File = System.IO.Path.Combine(m_strLogPath, "WarnLog", "WarnLog_");//文件生成路径
+            //设置编码格式
+            appender_warn.Encoding = Encoding.UTF8;
+            //按照大小添加文件名后缀
+            appender_warn.MaximumFileSize = "1MB";//详细日志文件大小      
+            appender_warn.MaxSizeRollBackups = 5;
 
-                appender_warn.AppendToFile = true;
-                appender_warn.StaticLogFileName = false;
-                //文件名字="static+现做日期+.log"
-                appender_warn.DatePattern = "yyyy-MM-dd'.log'";
-                appender_warn.RollingStyle = RollingFileAppender.RollingMode.Composite;
-                appender_warn.LockingModel = new FileAppender.MinimalLock();
+            appender_warn.AppendToFile = true;
+            appender_warn.StaticLogFileName = false;
+            //文件名字="static+现做日期+.log"
+            appender_warn.DatePattern = "yyyy-MM-dd'.log'";
+            appender_warn.RollingStyle = RollingFileAppender.RollingMode.Composite;
+            appender_warn.LockingModel = new FileAppender.MinimalLock();
 
-                //设置过滤器
-                LevelRangeFilter levelFilter_warn = new LevelRangeFilter();
-                //过滤范围 Warn
-                levelFilter_warn.LevelMin = log4net.Core.Level.Warn;
-                // Warn is used only by DevelopDebug entries, so this file holds developer debug
-                // output.
-                levelFilter_warn.LevelMax = log4net.Core.Level.Warn;
-                appender_warn.AddFilter(levelFilter_warn);
-                appender_warn.ActivateOptions();
-                #endregion
+            //设置过滤器
+            LevelRangeFilter levelFilter_warn = new LevelRangeFilter();
+            //过滤范围 Warn
+            levelFilter_warn.LevelMin = log4net.Core.Level.Warn;
+            // Warn is used only by DevelopDebug entries, so this file holds developer debug
+            // output.
+            levelFilter_warn.LevelMax = log4net.Core.Level.Warn;
+            appender_warn.AddFilter(levelFilter_warn);
+            appender_warn.ActivateOptions();
+            #endregion
 
-                //addAppender会添加文件输出的方法
-                Hierarchy hierarchy = (Hierarchy)log4net.LogManager.GetRepository();
-                hierarchy.Root.AddAppender(appender_debug);
-                hierarchy.Root.AddAppender(appender_error);
-                hierarchy.Root.AddAppender(appender_info);
-                hierarchy.Root.AddAppender(appender_warn);
-                // Root accepts all levels, leaving selection entirely to the per-appender filters.
-                hierarchy.Root.Level = log4net.Core.Level.All;
-                hierarchy.Configured = true;
-                // Read once at startup. A later change to the DevelopDebug switch has no effect
-                // until a new instance is created.
-                _appConfig = _readonlyConfig.Get<AppConfig>();
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            //addAppender会添加文件输出的方法
+            Hierarchy hierarchy = (Hierarchy)log4net.LogManager.GetRepository();
+            hierarchy.Root.AddAppender(appender_debug);
+            hierarchy.Root.AddAppender(appender_error);
+            hierarchy.Root.AddAppender(appender_info);
+            hierarchy.Root.AddAppender(appender_warn);
+            // Root accepts all levels, leaving selection entirely to the per-appender filters.
+            hierarchy.Root.Level = log4net.Core.Level.All;
+            hierarchy.Configured = true;
+            // Read once at startup. A later change to the DevelopDebug switch has no effect
+            // until a new instance is created.
+            _appConfig = _readonlyConfig.Get<AppConfig>();
         }
 
         /// <summary>
